@@ -500,6 +500,7 @@ public class GameManager : Photon.PunBehaviour
                     case GameMode.Mode.Online:
                     {
                         UpdateTextScoresBotsOrOnline();
+                        if (PlayerManager.LocalPlayerInstance != null) UpdatePlayerArrows();
                         break;
                     }
                 }

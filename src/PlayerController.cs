@@ -427,8 +427,8 @@ public class PlayerController : MonoBehaviour {
         // spent. It also stops at the vomit index limit or after 200 tries, whichever comes first.
         while (iTotalVolume > 0 && curIndex < FoodManager.maxFoodVomitIndex && maxTries-- > 0) { // Max vomit food index
             IList<int> keys = FoodManager.foodItems.Keys;
-            int iFoodVolume = keys[curIndex++];
-            FireLoseFoodID(curIndex);
+            int iFoodVolume = keys[curIndex];
+            FireLoseFoodID(curIndex++);
             iTotalVolume -= iFoodVolume;
 
             // Items are spaced out in time instead of all spawning in one frame.
