@@ -221,6 +221,7 @@ public static class PhotonNetwork
     static bool offline;
     static State state;
     static int nextViewID = 1;
+    static bool reconnecting;
     internal static Room lastRoom;
 
     public static bool autoJoinLobby = true;
@@ -246,7 +247,11 @@ public static class PhotonNetwork
         }
     }
 
-    public static bool connected { get { return offline || state == State.ConnectedToMaster || state == State.Joined; } }
+    /// <summary>As PUN has it, a reconnect (not the first connect) counts as connected while it runs.</summary>
+    public static bool connected
+    {
+        get { return offline || state == State.ConnectedToMaster || state == State.Joined || (state == State.Connecting && reconnecting); }
+    }
     public static bool inRoom { get { return room != null; } }
     public static PhotonPlayer masterClient { get { return room == null ? null : room.master; } }
     public static bool isMasterClient { get { return offline || (room != null && room.master == player); } }
@@ -283,6 +288,7 @@ public static class PhotonNetwork
     {
         if (offline || state != State.Disconnected) return false;
         state = State.Connecting;
+        reconnecting = false;
         PhotonCloud.Later(PhotonCloud.connectDelay, () =>
         {
             if (state != State.Connecting) return;
@@ -409,9 +415,11 @@ public static class PhotonNetwork
     {
         if (offline || state != State.Disconnected || lastRoom == null || !PhotonCloud.reachable) return false;
         state = State.Connecting;
+        reconnecting = true;
         PhotonCloud.Later(PhotonCloud.connectDelay, () =>
         {
             if (state != State.Connecting) return;
+            reconnecting = false;
             state = State.ConnectedToMaster;
             if (PhotonCloud.rooms.Contains(lastRoom) && lastRoom.players.Contains(player)) Join(lastRoom);
             else Raise("OnPhotonJoinRoomFailed", (object)new object[] { (short)32758, "Game does not exist" });

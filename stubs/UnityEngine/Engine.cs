@@ -19,7 +19,7 @@ namespace UnityEngine
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<Object> destroyQueue = new List<Object>();
         static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
-        static readonly Dictionary<string, MethodInfo> messageCache = new Dictionary<string, MethodInfo>();
+        static readonly Dictionary<Tuple<Type, string, int>, MethodInfo> messageCache = new Dictionary<Tuple<Type, string, int>, MethodInfo>();
         static string pendingScene;
         static AsyncOperation pendingOperation;
         static int pendingFrame;
@@ -65,7 +65,7 @@ namespace UnityEngine
         internal static Component Create(Type type, GameObject go)
         {
             Component c = (Component)Activator.CreateInstance(type, true);
-            c.owner = go;
+            c.attachedTo = go;
             go.components.Add(c);
             FillSerialized(c);
             MonoBehaviour mb = c as MonoBehaviour;
@@ -126,7 +126,7 @@ namespace UnityEngine
 
         static MethodInfo FindMessage(Type type, string message, int argCount)
         {
-            string key = type.FullName + ":" + message + ":" + argCount;
+            Tuple<Type, string, int> key = Tuple.Create(type, message, argCount);
             MethodInfo found;
             if (messageCache.TryGetValue(key, out found)) return found;
             for (Type t = type; t != null && found == null; t = t.BaseType)

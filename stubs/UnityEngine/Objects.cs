@@ -149,15 +149,15 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        [NonSerialized] internal GameObject owner;
+        [NonSerialized] internal GameObject attachedTo;
         [NonSerialized] internal bool awoken;
-        public GameObject gameObject { get { return owner; } }
-        public Transform transform { get { return owner.transform; } }
-        public override string name { get { return owner.name; } set { owner.name = value; } }
-        public string tag { get { return owner.tag; } set { owner.tag = value; } }
-        public T GetComponent<T>() { return owner.GetComponent<T>(); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) { return owner.GetComponentInChildren<T>(includeInactive); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return owner.GetComponentsInChildren<T>(includeInactive); }
+        public GameObject gameObject { get { return attachedTo; } }
+        public Transform transform { get { return attachedTo.transform; } }
+        public override string name { get { return attachedTo.name; } set { attachedTo.name = value; } }
+        public string tag { get { return attachedTo.tag; } set { attachedTo.tag = value; } }
+        public T GetComponent<T>() { return attachedTo.GetComponent<T>(); }
+        public T GetComponentInChildren<T>(bool includeInactive = false) { return attachedTo.GetComponentInChildren<T>(includeInactive); }
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return attachedTo.GetComponentsInChildren<T>(includeInactive); }
 
         /// <summary>Called by the engine when the component's object becomes active in the hierarchy.</summary>
         internal virtual void OnActivated() { }

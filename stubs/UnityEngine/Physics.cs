@@ -19,6 +19,7 @@ namespace UnityEngine
         public Vector3 velocity;
         public Vector3 angularVelocity;
         [NonSerialized] internal Vector3 force, torque;
+        [NonSerialized] internal bool resting;
 
         public Vector3 position
         {
@@ -61,14 +62,11 @@ namespace UnityEngine
         {
             get
             {
-                Vector3 half = size * 0.5f;
-                Bounds b = new Bounds(transform.TransformPoint(center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                {
-                    Vector3 corner = center + new Vector3((i & 1) == 0 ? -half.x : half.x, (i & 2) == 0 ? -half.y : half.y, (i & 4) == 0 ? -half.z : half.z);
-                    b.Encapsulate(new Bounds(transform.TransformPoint(corner), Vector3.zero));
-                }
-                return b;
+                Quaternion r = transform.rotation;
+                Vector3 half = Vector3.Scale(size, transform.lossyScale) * 0.5f;
+                Vector3 ax = r * new Vector3(half.x, 0, 0), ay = r * new Vector3(0, half.y, 0), az = r * new Vector3(0, 0, half.z);
+                Vector3 extents = new Vector3(Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x), Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y), Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z));
+                return new Bounds(transform.TransformPoint(center), extents * 2f);
             }
         }
     }
@@ -139,6 +137,9 @@ namespace UnityEngine
 
         static void Move(Rigidbody rb, float dt)
         {
+            bool grounded = !ignored[rb.gameObject.layer, 0];
+            // A body at rest on the ground sleeps until a force or a layer change wakes it.
+            if (rb.resting && grounded && rb.force == Vector3.zero && rb.velocity == Vector3.zero) return;
             Vector3 acceleration = rb.force / rb.mass + (rb.useGravity ? gravity : Vector3.zero);
             rb.velocity = (rb.velocity + acceleration * dt) * Mathf.Clamp01(1f - rb.drag * dt);
             rb.angularVelocity = (rb.angularVelocity + rb.torque / rb.mass * dt) * Mathf.Clamp01(1f - rb.angularDrag * dt);
@@ -147,10 +148,12 @@ namespace UnityEngine
             float bottom = Bottom(rb);
             Vector3 step = rb.velocity * dt;
             // The ground holds only a body that was on or above it and whose layer meets Default.
-            if (!ignored[rb.gameObject.layer, 0] && bottom >= -0.001f && bottom + step.y < 0f)
+            rb.resting = false;
+            if (grounded && bottom >= -0.001f && bottom + step.y < 0f)
             {
                 step.y = -bottom;
                 rb.velocity = new Vector3(rb.velocity.x, 0, rb.velocity.z);
+                rb.resting = rb.velocity == Vector3.zero;
             }
             rb.position += step;
         }
@@ -176,17 +179,27 @@ namespace UnityEngine
                 bodies[i] = colliders[i].attachedRigidbody;
             }
             int[] order = new int[n];
-            for (int i = 0; i < n; i++) order[i] = i;
-            Array.Sort(order, (a, b) => bounds[a].min.x.CompareTo(bounds[b].min.x));
+            float[] minX = new float[n];
+            Vector3[] lo = new Vector3[n], hi = new Vector3[n];
+            for (int i = 0; i < n; i++)
+            {
+                order[i] = i;
+                lo[i] = bounds[i].min;
+                hi[i] = bounds[i].max;
+                minX[i] = lo[i].x;
+            }
+            Array.Sort(minX, order);
 
             Dictionary<long, Tuple<Collider, Collider, bool>> current = new Dictionary<long, Tuple<Collider, Collider, bool>>();
             for (int oi = 0; oi < n; oi++)
             {
                 int i = order[oi];
+                float maxX = hi[i].x;
                 for (int oj = oi + 1; oj < n; oj++)
                 {
+                    if (minX[oj] > maxX) break;
                     int j = order[oj];
-                    if (bounds[j].min.x > bounds[i].max.x) break;
+                    if (lo[j].z > hi[i].z || hi[j].z < lo[i].z || lo[j].y > hi[i].y || hi[j].y < lo[i].y) continue;
                     if (bodies[i] == null && bodies[j] == null) continue;
                     if (bodies[i] == bodies[j]) continue;
                     Collider a = colliders[i], b = colliders[j];
