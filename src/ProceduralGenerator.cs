@@ -200,7 +200,8 @@ public class ProceduralGenerator : MonoBehaviour
 		this.generateStartTime = Time.realtimeSinceStartup;
 
         string seedString = null;
-        if (PhotonNetwork.offlineMode)
+        // With no room yet (the scene started alone) the saved seed is used too.
+        if (PhotonNetwork.offlineMode || PhotonNetwork.room == null)
         {
             if (PlayerPrefs.HasKey(MapSeedInputField.mapSeedPrefKey))
             {

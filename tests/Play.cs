@@ -37,11 +37,11 @@ static class Play
         return done();
     }
 
-    /// <summary>Clicks a launcher button and waits for the local hole in the generated city; tune sets the
-    /// scene's GameManager before its first frame.</summary>
-    public static PlayerController City(string command, Action<GameManager> tune = null)
+    /// <summary>Clicks a launcher button (in a fresh launcher unless again) and waits for the local hole in
+    /// the generated city; tune sets the scene's GameManager before its first frame.</summary>
+    public static PlayerController City(string command, Action<GameManager> tune = null, bool again = false)
     {
-        if (Engine.activeScene != Game.MasterScene) Launcher();
+        if (!again) Launcher();
         Program.Command(command);
         Assert.True(Until(() => Engine.activeScene == Game.CityScene, 600));
         tune?.Invoke(GameObject.Find("Game Manager").GetComponent<GameManager>());
@@ -50,9 +50,9 @@ static class Play
     }
 
     /// <summary>City(command), then waits for the Playing state.</summary>
-    public static PlayerController Playing(string command, Action<GameManager> tune = null)
+    public static PlayerController Playing(string command, Action<GameManager> tune = null, bool again = false)
     {
-        PlayerController pc = City(command, tune);
+        PlayerController pc = City(command, tune, again);
         Assert.True(Until(() => GameManager.Instance.gameState == GameManager.GameState.Playing));
         return pc;
     }

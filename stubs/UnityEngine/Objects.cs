@@ -37,6 +37,15 @@ namespace UnityEngine
             GameObject go = obj as GameObject ?? (obj as Component)?.gameObject;
             if (go != null) go.transform.root.gameObject.keepOnLoad = true;
         }
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            List<T> found = new List<T>();
+            foreach (GameObject go in Engine.SceneObjects())
+            {
+                if (go.activeInHierarchy) found.AddRange(go.GetComponents<T>());
+            }
+            return found.ToArray();
+        }
         public static T Instantiate<T>(T original) where T : Object
         {
             return (T)Engine.Clone(original, null);
