@@ -171,6 +171,8 @@ public static class Game
         GameObject hole = new GameObject(name);
         if (botPrefab != null) hole.AddComponent<PhotonView>();
         PlayerController pc = hole.AddComponent<PlayerController>();
+        // Scaled to its starting level, as updateSize scales it to each next one.
+        hole.transform.localScale = Vector3.one * pc.playerLevel;
         Rigidbody rb = hole.AddComponent<Rigidbody>();
         rb.isKinematic = true;
         rb.useGravity = false;
@@ -179,7 +181,9 @@ public static class Game
         pc.matDead = Mat("HoleDead", "Projector/Hole");
 
         GameObject projector = Child("Projector", hole);
-        projector.AddComponent<Projector>().material = pc.matAlive;
+        Projector holeProjector = projector.AddComponent<Projector>();
+        holeProjector.material = pc.matAlive;
+        holeProjector.orthographicSize = pc.playerLevel;
 
         pc.playerHoleSphere = Child("HoleSphere", hole);
         pc.playerHoleSphere.layer = LayerMask.NameToLayer("HoleTrigger");
@@ -191,8 +195,8 @@ public static class Game
         GameObject boxObject = Child("HoleBox", hole);
         BoxCollider box = boxObject.AddComponent<BoxCollider>();
         box.isTrigger = true;
-        box.center = new Vector3(0, -1.5f, 0);
-        box.size = new Vector3(2, 1, 2);
+        box.center = new Vector3(0, -3, 0);
+        box.size = new Vector3(2, 4, 2);
         boxObject.AddComponent<HoleBoxTrigger>();
 
         pc.depthMaskSphere1 = Child("DepthMask1", hole);
@@ -215,7 +219,7 @@ public static class Game
     static GameObject Child(string name, GameObject parent)
     {
         GameObject go = new GameObject(name);
-        go.transform.SetParent(parent.transform);
+        go.transform.SetParent(parent.transform, false);
         return go;
     }
 

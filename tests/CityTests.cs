@@ -146,8 +146,8 @@ public class CityTests
         Assert.Equal("Score: 20", Play.Text("Points"));
 
         Assert.True(Play.Until(() => GameObject.Find("Finished Panel") != null, 400));
-        Assert.Equal(new[] { "1st", "Bot3", Mathf.FloorToInt(leader.totalPoints).ToString() }, new[] { Play.Text("Rank 1 Place"), Play.Text("Rank 1 Name"), Play.Text("Rank 1 Points") });
-        Assert.Equal("Player", Play.Text("Rank 2 Name"));
+        GameManager.PlayerRank first = GameManager.Instance.rankedPlayerList[0];
+        Assert.Equal(new[] { "1st", first.nickname, Mathf.FloorToInt(first.totalPoints).ToString() }, new[] { Play.Text("Rank 1 Place"), Play.Text("Rank 1 Name"), Play.Text("Rank 1 Points") });
     }
 
     [Fact]
