@@ -115,7 +115,8 @@ public class PlayerTests
         Play.Seconds(1.2f);
         PlayerController bot = PlayerManager.LocalPlayerInstance.bots[0];
         float botPoints = bot.totalPoints;
-        int killed = 0, pieces = GameManager.Instance.totalFoodCount;
+        int killed = 0;
+        var before = new System.Collections.Generic.HashSet<FoodShaderManager>(Object.FindObjectsOfType<FoodShaderManager>());
         pc.eventKilledMe.AddListener(() => killed++);
         bot.playerLevel = bot.targetPlayerLevel = 12;
         bot.transform.localScale = Vector3.one * 12;
@@ -124,10 +125,14 @@ public class PlayerTests
         Assert.False(pc.isAlive);
         Assert.Equal(1, killed);
         Assert.True(bot.totalPoints >= botPoints + pc.playerLevel * 2);
-        Play.Seconds(1);
-        Assert.True(GameManager.Instance.totalFoodCount > pieces);
 
+        // The spill starts with the smallest item and adds up to the hole's points.
         bot.targetPosition = bot.transform.position = pc.transform.position + new Vector3(200, 0, 0);
+        Play.Seconds(1);
+        var spilled = Object.FindObjectsOfType<FoodShaderManager>().Where(f => !before.Contains(f)).Select(f => (int)System.Math.Round(Volume(f.boxCollider))).ToList();
+        Assert.Equal(FoodManager.foodItems.Keys[0], spilled.Min());
+        Assert.InRange(spilled.Sum(), 30, 30 + spilled.Max());
+
         Play.Seconds(3.2f);
         Assert.True(pc.isAlive);
     }
