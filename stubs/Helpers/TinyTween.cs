@@ -8,7 +8,6 @@ namespace TinyTween
 
     public static class ScaleFuncs
     {
-        public static readonly Func<float, float> Linear = t => t;
         /// <summary>Overshoots and settles at 1, like a spring let go.</summary>
         public static readonly Func<float, float> ElasticEaseOut = t =>
             t <= 0f ? 0f : t >= 1f ? 1f : (float)(Math.Pow(2, -10 * t) * Math.Sin((t * 10 - 0.75) * (2 * Math.PI / 3)) + 1);

@@ -152,7 +152,6 @@ public class PhotonStream
     }
     public bool isWriting { get; private set; }
     public bool isReading { get { return !isWriting; } }
-    public int Count { get { return data.Count; } }
     public void SendNext(object obj) { data.Add(obj); }
     public object ReceiveNext() { return data[readIndex++]; }
     public object[] ToArray() { return data.ToArray(); }

@@ -109,7 +109,7 @@ namespace UnityEngine
         }
 
         /// <summary>Calls the named method of a script, public or private, logging its exception.</summary>
-        public static void Send(Component c, string message, params object[] args)
+        internal static void Send(Component c, string message, params object[] args)
         {
             if (!(c is MonoBehaviour) || c.destroyed) return;
             MethodInfo m = FindMessage(c.GetType(), message, args.Length);

@@ -7,8 +7,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Impulse }
-
     public class Rigidbody : Component
     {
         public float mass = 1f;
@@ -17,8 +15,7 @@ namespace UnityEngine
         public bool isKinematic;
         public bool useGravity = true;
         public Vector3 velocity;
-        public Vector3 angularVelocity;
-        [NonSerialized] internal Vector3 force, torque;
+        [NonSerialized] internal Vector3 force;
         [NonSerialized] internal bool resting;
 
         public Vector3 position
@@ -26,12 +23,9 @@ namespace UnityEngine
             get { return transform.position; }
             set { transform.position = value; }
         }
-        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
-        {
-            if (mode == ForceMode.Impulse) velocity += f / mass; else force += f;
-        }
-        /// <summary>Kept as spin only: the stand-in turns nothing.</summary>
-        public void AddTorque(Vector3 t) { torque += t; }
+        public void AddForce(Vector3 f) { force += f; }
+        /// <summary>The stand-in turns nothing.</summary>
+        public void AddTorque(Vector3 t) { }
     }
 
     public class Collider : Component
@@ -102,7 +96,6 @@ namespace UnityEngine
         public static readonly string[] layerNames = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI",
             "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "" };
         public static int NameToLayer(string layerName) { return Array.IndexOf(layerNames, layerName); }
-        public static string LayerToName(int layer) { return layerNames[layer]; }
     }
 
     public static class Physics
@@ -116,7 +109,6 @@ namespace UnityEngine
             ignored[layer1, layer2] = ignore;
             ignored[layer2, layer1] = ignore;
         }
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) { return ignored[layer1, layer2]; }
 
         internal static void Simulate(float dt)
         {
@@ -142,9 +134,7 @@ namespace UnityEngine
             if (rb.resting && grounded && rb.force == Vector3.zero && rb.velocity == Vector3.zero) return;
             Vector3 acceleration = rb.force / rb.mass + (rb.useGravity ? gravity : Vector3.zero);
             rb.velocity = (rb.velocity + acceleration * dt) * Mathf.Clamp01(1f - rb.drag * dt);
-            rb.angularVelocity = (rb.angularVelocity + rb.torque / rb.mass * dt) * Mathf.Clamp01(1f - rb.angularDrag * dt);
             rb.force = Vector3.zero;
-            rb.torque = Vector3.zero;
             float bottom = Bottom(rb);
             Vector3 step = rb.velocity * dt;
             // The ground holds only a body that was on or above it and whose layer meets Default.

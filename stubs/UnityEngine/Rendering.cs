@@ -31,7 +31,6 @@ namespace UnityEngine
         public void SetFloat(string property, float value) { properties[property] = value; }
         public void SetColor(string property, Color value) { properties[property] = value; }
         public void SetTexture(string property, Texture value) { properties[property] = value; }
-        public float GetFloat(string property) { object v; return properties.TryGetValue(property, out v) ? (float)v : 0f; }
     }
 
     public class Renderer : Component

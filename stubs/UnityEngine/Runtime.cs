@@ -38,7 +38,6 @@ namespace UnityEngine
     {
         public static void Log(object message) { Console.Error.WriteLine(message); }
         public static void Log(object message, Object context) { Log(message); }
-        public static void LogWarning(object message) { Console.Error.WriteLine("Warning: " + message); }
         public static void LogError(object message) { Console.Error.WriteLine("Error: " + message); }
         public static void LogError(object message, Object context) { LogError(message); }
         public static void LogException(Exception e) { Console.Error.WriteLine("Exception: " + e); }
@@ -137,14 +136,13 @@ namespace UnityEngine
         static readonly Dictionary<string, AssetBundle> files = new Dictionary<string, AssetBundle>();
         static readonly HashSet<string> loaded = new HashSet<string>();
         readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
-        string filePath;
 
         /// <summary>Writes a bundle "file" (the build step): asset names are lower-case asset paths.</summary>
         public static void Write(string path, IDictionary<string, Object> content)
         {
-            AssetBundle bundle = new AssetBundle { filePath = Path.GetFullPath(path) };
+            AssetBundle bundle = new AssetBundle();
             foreach (KeyValuePair<string, Object> pair in content) bundle.assets[pair.Key.ToLowerInvariant()] = pair.Value;
-            files[bundle.filePath] = bundle;
+            files[Path.GetFullPath(path)] = bundle;
         }
 
         public static AssetBundle LoadFromFile(string path)
@@ -178,7 +176,6 @@ namespace UnityEngine
         {
             return new AssetBundleRequest(() => LoadAsset<T>(name));
         }
-        public void Unload(bool unloadAllLoadedObjects) { loaded.Remove(filePath); }
     }
 
     /// <summary>Done on the frame after the request.</summary>
