@@ -8,18 +8,12 @@ using UnityEngine;
 public static class SimpleInput
 {
     static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
-    static readonly HashSet<string> pressed = new HashSet<string>();
-    static readonly HashSet<string> down = new HashSet<string>();
-
-    static SimpleInput()
-    {
-        Engine.FrameStarted += () => { down.Clear(); down.UnionWith(pressed); pressed.Clear(); };
-    }
+    static readonly Presses<string> buttons = new Presses<string>();
 
     public static void SetAxis(string axis, float value) { axes[axis] = value; }
-    public static void PressButton(string button) { pressed.Add(button); }
+    public static void PressButton(string button) { buttons.Press(button); }
     public static float GetAxis(string axis) { float v; return axes.TryGetValue(axis, out v) ? v : 0f; }
-    public static bool GetButtonDown(string button) { return down.Contains(button); }
+    public static bool GetButtonDown(string button) { return buttons.IsDown(button); }
 }
 
 public class EasyTween : MonoBehaviour

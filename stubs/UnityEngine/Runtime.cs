@@ -45,17 +45,25 @@ namespace UnityEngine
 
     public enum KeyCode { None = 0, Escape = 27 }
 
-    /// <summary>Keys pressed by the host or a test are down for one frame.</summary>
-    public static class Input
+    /// <summary>What is pressed between frames is down for the whole next frame only.</summary>
+    internal class Presses<T>
     {
-        static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
-        static Input()
+        readonly HashSet<T> pressed = new HashSet<T>();
+        readonly HashSet<T> down = new HashSet<T>();
+        public Presses()
         {
             Engine.FrameStarted += () => { down.Clear(); down.UnionWith(pressed); pressed.Clear(); };
         }
-        public static void PressKey(KeyCode key) { pressed.Add(key); }
-        public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
+        public void Press(T item) { pressed.Add(item); }
+        public bool IsDown(T item) { return down.Contains(item); }
+    }
+
+    /// <summary>Keys pressed by the host or a test are down for one frame.</summary>
+    public static class Input
+    {
+        static readonly Presses<KeyCode> keys = new Presses<KeyCode>();
+        public static void PressKey(KeyCode key) { keys.Press(key); }
+        public static bool GetKeyDown(KeyCode key) { return keys.IsDown(key); }
     }
 
     public static class Application
