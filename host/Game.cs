@@ -110,6 +110,8 @@ public static class Game
         GameManager gm = new GameObject("Game Manager").AddComponent<GameManager>();
         gm.ultimateTextManager = textDamage.AddComponent<Guirao.UltimateTextDamage.UltimateTextDamageManager>();
         gm.playerPrefab = playerPrefab;
+        // Long enough to outlast the city's loading and leave time to press Ready.
+        gm.maxWaitTime = 20;
         gm.foodTypeShader = new Shader("Dissolve");
         gm.disolveTexture = new Texture { name = "DissolveNoise" };
         gm.otherRankBG = new Sprite { name = "OtherRank" };
@@ -156,8 +158,9 @@ public static class Game
     {
         GameObject ball = new GameObject("PlayerBall");
         Rigidbody rb = ball.AddComponent<Rigidbody>();
-        rb.mass = 10f;
-        rb.drag = 0.5f;
+        // Full joystick (force 2000) gives a top speed of 2000 / (mass * drag) = 20 units a second.
+        rb.mass = 100f;
+        rb.drag = 1f;
         GameObject sphere = new GameObject("SphereCollider");
         sphere.transform.SetParent(ball.transform);
         sphere.AddComponent<SphereCollider>();
@@ -171,6 +174,8 @@ public static class Game
         GameObject hole = new GameObject(name);
         if (botPrefab != null) hole.AddComponent<PhotonView>();
         PlayerController pc = hole.AddComponent<PlayerController>();
+        // Past startMovementLevel a hole keeps the speed that startMovementMultiplier gives small ones.
+        pc.movementMultiplier = 10f;
         // Scaled to its starting level, as updateSize scales it to each next one.
         hole.transform.localScale = Vector3.one * pc.playerLevel;
         Rigidbody rb = hole.AddComponent<Rigidbody>();

@@ -11,7 +11,8 @@ using UnityEngine.UI;
 /// </summary>
 public static class Program
 {
-    public const string Help = "Commands: seed TEXT, online, bots, timetrial, speedgrow, cancel | ready, up, down, left, right, stop, fire, ball, leave, menu, esc | quit";
+    public const string Help = "Commands: seed TEXT, online, bots, timetrial, speedgrow, cancel | ready, up, down, left, right, stop, fire, ball, leave, menu, esc"
+        + " | cloud join NAME, cloud hole NAME, cloud part NAME, cloud drop, cloud down, cloud full, cloud up | quit";
 
     public static void Main()
     {
@@ -31,8 +32,21 @@ public static class Program
 
         Engine.Run(() =>
         {
+            // The launcher loads at the end of the first frame and its scripts start in the second.
+            if (Time.frameCount < 2) return;
             string line;
-            while (typed.TryDequeue(out line)) Command(line);
+            while (typed.TryDequeue(out line))
+            {
+                // As the engine does for a click's handler, an exception is logged and the game goes on.
+                try
+                {
+                    Command(line);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
         });
     }
 
@@ -69,6 +83,7 @@ public static class Program
                 else PlayerManager.LocalPlayerInstance.playerController.MorphToBall();
                 break;
             case "esc": Input.PressKey(KeyCode.Escape); break;
+            case "cloud": Cloud(argument); break;
             case "quit": Application.Quit(); break;
             default: Console.WriteLine("Unknown command '" + verb + "'. " + Help); break;
         }
@@ -80,6 +95,49 @@ public static class Program
         Button button = go == null ? null : go.GetComponent<Button>();
         if (button == null) Console.WriteLine("There is no " + buttonName + " on screen.");
         else button.onClick.Invoke();
+    }
+
+    /// <summary>Plays the stand-in cloud's part: its other clients (they run no game of their own) and its failures.</summary>
+    static void Cloud(string argument)
+    {
+        string[] words = argument.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+        string verb = words.Length > 0 ? words[0].ToLowerInvariant() : string.Empty;
+        string name = words.Length > 1 ? words[1].Trim() : string.Empty;
+        bool online = PhotonNetwork.inRoom && !PhotonNetwork.offlineMode;
+        PhotonPlayer other = online ? Array.Find(PhotonNetwork.playerList, p => !p.IsLocal && p.NickName == name) : null;
+        switch (verb)
+        {
+            case "join":
+                if (!online) Console.WriteLine("There is no online room for " + name + " to enter.");
+                else if (name.Length == 0) Console.WriteLine("cloud join needs a NAME.");
+                else if (PhotonCloud.AddRemotePlayer(name) == null) Console.WriteLine(name + " can't enter: the room is closed or full.");
+                break;
+            case "hole":
+            case "part":
+                if (other == null) Console.WriteLine("No other player named '" + name + "' is in the room.");
+                else if (verb == "part") PhotonCloud.RemoveRemotePlayer(other);
+                else
+                {
+                    PlayerManager local = PlayerManager.LocalPlayerInstance;
+                    Vector3 at = (local == null ? Vector3.zero : local.transform.position) + new Vector3(40, 0, 0);
+                    PhotonCloud.InstantiateRemote(other, "PhotonPlayer", at);
+                }
+                break;
+            case "drop":
+                if (!PhotonNetwork.connected || PhotonNetwork.offlineMode) Console.WriteLine("There is no connection to the server to lose.");
+                else PhotonCloud.DropConnection();
+                break;
+            case "down": PhotonCloud.reachable = false; break;
+            case "full":
+                PhotonCloud.reachable = true;
+                PhotonCloud.ccuFull = true;
+                break;
+            case "up":
+                PhotonCloud.reachable = true;
+                PhotonCloud.ccuFull = false;
+                break;
+            default: Console.WriteLine("Unknown cloud command '" + verb + "'. " + Help); break;
+        }
     }
 
     static void EditSeed(string seed)

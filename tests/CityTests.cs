@@ -89,8 +89,8 @@ public class CityTests
             TMPro.TextMeshProUGUI countdown = GameManager.Instance.countdownText;
             if (countdown.gameObject.activeInHierarchy && (shown.Count == 0 || shown.Last() != countdown.text)) shown.Add(countdown.text);
             return began.ContainsKey(GameManager.GameState.Finished);
-        }, 2000));
-        Assert.Equal(5f, began[GameManager.GameState.Starting] - began[GameManager.GameState.Waiting], 1);
+        }, 3000));
+        Assert.Equal(GameManager.Instance.maxWaitTime, began[GameManager.GameState.Starting] - began[GameManager.GameState.Waiting], 1);
         Assert.Equal(3f, began[GameManager.GameState.Playing] - began[GameManager.GameState.Starting], 1);
         Assert.Equal(14f, began[GameManager.GameState.Finished] - began[GameManager.GameState.Playing], 1);
         Assert.Equal(new[] { "11", "10", "9", "8", "7", "6", "5", "4", "3", "2", "1" }, shown.Take(11));
@@ -264,13 +264,19 @@ public class CityTests
     [Fact]
     public void ALostConnectionRejoinsTheRoomElseStoresTheErrorAndReturnsToTheMenu()
     {
-        Play.Playing("online");
+        PlayerController pc = Play.City("online", gm => gm.maxGameTime = 10);
+        PhotonPlayer amy = PhotonCloud.AddRemotePlayer("Amy");
+        PhotonCloud.InstantiateRemote(amy, "PhotonPlayer", new Vector3(40, 0, 0));
+        Assert.True(Play.Until(() => GameManager.Instance.gameState == GameManager.GameState.Playing));
         Room room = PhotonNetwork.room;
         PhotonCloud.DropConnection();
         Assert.True(Play.Until(() => PhotonNetwork.inRoom, 120));
         Assert.Same(room, PhotonNetwork.room);
-        Assert.Equal(Game.CityScene, Engine.activeScene);
+        Assert.Same(pc, PlayerManager.LocalPlayerInstance.playerController);
+        Assert.True(Play.Until(() => GameManager.Instance.gameState == GameManager.GameState.Finished, 700));
+        Assert.Same(pc, PlayerManager.LocalPlayerInstance.playerController);
 
+        Play.City("online");
         PhotonCloud.reachable = false;
         PhotonCloud.DropConnection();
         Assert.True(Play.Until(() => Engine.activeScene == Game.MasterScene, 10));

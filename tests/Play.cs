@@ -49,10 +49,11 @@ static class Play
         return PlayerManager.LocalPlayerInstance.playerController;
     }
 
-    /// <summary>City(command), then waits for the Playing state.</summary>
+    /// <summary>City(command), then presses Ready (play alone) and waits for the Playing state.</summary>
     public static PlayerController Playing(string command, Action<GameManager> tune = null, bool again = false)
     {
         PlayerController pc = City(command, tune, again);
+        Program.Command("ready");
         Assert.True(Until(() => GameManager.Instance.gameState == GameManager.GameState.Playing));
         return pc;
     }

@@ -24,12 +24,12 @@ public class PlayerTests
         Assert.Equal(pc.transform.position.x, camera.x, 3);
         Assert.Equal(10f + 5f * pc.targetPlayerLevel, camera.y, 3);
 
-        // Past startMovementLevel a hole moves by the slow multiplier.
-        pc.targetPlayerLevel = 8;
+        // A hole grown past startMovementLevel still follows the joystick.
+        while (pc.targetPlayerLevel <= pc.startMovementLevel) pc.AddPoints(pc.nextLevelPoints - pc.totalPoints);
         x = pc.targetPosition.x;
         Program.Command("left");
         Play.Seconds(1);
-        Assert.InRange(x - pc.targetPosition.x, 0.05f, 0.15f);
+        Assert.InRange(x - pc.targetPosition.x, 9f, 11f);
     }
 
     [Fact]
@@ -172,11 +172,12 @@ public class PlayerTests
     [Fact]
     public void OnlineCopiesFollowTheOwnersPositionAliveStatePointsAndLevel()
     {
-        PlayerController pc = Play.Playing("online");
+        PlayerController pc = Play.City("online");
         PhotonPlayer amy = PhotonCloud.AddRemotePlayer("Amy");
         PlayerController copy = PhotonCloud.InstantiateRemote(amy, "PhotonPlayer", Vector3.zero).GetComponent<PlayerController>();
         Play.Frames(1);
         Assert.False(copy.IsMine());
+        Assert.True(Play.Until(() => GameManager.Instance.gameState == GameManager.GameState.Playing));
 
         // What the local owner sends is what a copy of it elsewhere reads.
         pc.AddPoints(3);

@@ -1,6 +1,6 @@
 // Stand-in for Photon PUN classic and its cloud (a game server that can't be had here): offline rooms
 // as PUN makes them, and an in-process stand-in of the cloud for online play, with no network traffic.
-// Callbacks go to every active PunBehaviour. PhotonCloud holds the stand-in's knobs that a test uses
+// Callbacks go to every active PunBehaviour. PhotonCloud holds the stand-in's knobs that a test or the host uses
 // to play the server's part (other clients, a lost connection, an unreachable server).
 using System;
 using System.Collections.Generic;
@@ -374,9 +374,12 @@ public static class PhotonNetwork
         lastRoom = target;
         state = State.Joined;
         Raise("OnJoinedRoom");
-        // automaticallySyncScene: a joining client loads the level that the master loaded.
+        // automaticallySyncScene: a joining client loads the level that the master loaded, unless it is loaded.
         string level = target.CustomProperties["curScn"] as string;
-        if (automaticallySyncScene && target.master != player && level != null) SceneManager.LoadSceneAsync(level);
+        if (automaticallySyncScene && target.master != player && level != null && level != SceneManagerHelper.ActiveSceneName)
+        {
+            SceneManager.LoadSceneAsync(level);
+        }
     }
 
     public static bool LeaveRoom(bool becomeInactive = true)
@@ -403,7 +406,8 @@ public static class PhotonNetwork
         room = null;
         if (inactive && left.playerTtl > 0) player.IsInactive = true;
         else left.players.Remove(player);
-        if (left.master == player)
+        // The cloud's other clients run no game: a master whose slot waits for its rejoin stays master.
+        if (left.master == player && !player.IsInactive)
         {
             left.master = left.players.Find(p => !p.IsInactive);
         }
@@ -508,9 +512,10 @@ public static class PhotonCloud
         return go;
     }
 
-    /// <summary>Another client enters the local player's room.</summary>
+    /// <summary>Another client enters the local player's room; null when the room is closed or full.</summary>
     public static PhotonPlayer AddRemotePlayer(string nickName)
     {
+        if (!PhotonNetwork.room.IsOpen || PhotonNetwork.room.Full) return null;
         PhotonPlayer other = new PhotonPlayer(nextActor++, nickName);
         PhotonNetwork.room.players.Add(other);
         PhotonNetwork.Raise("OnPhotonPlayerConnected", other);

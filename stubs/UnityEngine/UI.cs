@@ -1,7 +1,7 @@
 // Stand-in for the engine's events and UI (UnityEngine.Events, UnityEngine.UI, TMPro) and the ad
 // service (UnityEngine.Advertisements). The console is the screen: a changed text on a visible object
-// prints "[object name] text" on standard output. The ad service is ready once initialized; Show
-// prints a line and calls back Finished.
+// prints "[object name] text" on standard output, a changed image its sprite's name. The ad service
+// is ready once initialized; Show prints a line and calls back Finished.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -47,10 +47,22 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick = new ButtonClickedEvent();
     }
 
+    /// <summary>A changed sprite on a visible object prints "[object name] sprite name" (empty when cleared).</summary>
     public class Image : Behaviour
     {
+        [SerializeField] Sprite shownSprite;
         public Color color = Color.white;
-        public Sprite sprite;
+
+        public Sprite sprite
+        {
+            get { return shownSprite; }
+            set
+            {
+                if (value == shownSprite) return;
+                shownSprite = value;
+                if (awoken && gameObject.activeInHierarchy) Console.Out.WriteLine("[" + name + "] " + (value == null ? string.Empty : value.name));
+            }
+        }
     }
 
     public class InputField : TMPro.TextMeshProUGUI
