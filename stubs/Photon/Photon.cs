@@ -1,7 +1,7 @@
 // Stand-in for Photon PUN classic and its cloud (a game server that can't be had here): offline rooms
 // as PUN makes them, and an in-process stand-in of the cloud for online play, with no network traffic.
-// Callbacks go to every active PunBehaviour. PhotonCloud holds the stand-in's knobs that a test or the host uses
-// to play the server's part (other clients, a lost connection, an unreachable server).
+// Callbacks go to every active PunBehaviour. PhotonCloud holds the stand-in's knobs that a test or the
+// host's cloud commands use to play the server's part (other clients, a lost connection, failures).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
