@@ -124,8 +124,7 @@ public static class Program
                 }
                 break;
             case "drop":
-                if (!PhotonNetwork.connected || PhotonNetwork.offlineMode) Console.WriteLine("There is no connection to the server to lose.");
-                else PhotonCloud.DropConnection();
+                if (!PhotonCloud.DropConnection()) Console.WriteLine("There is no connection to the server to lose.");
                 break;
             case "down": PhotonCloud.reachable = false; break;
             case "full":

@@ -541,13 +541,15 @@ public static class PhotonCloud
         PhotonNetwork.Raise("OnPhotonPlayerDisconnected", other);
     }
 
-    /// <summary>The connection to the server is lost; the player's slot stays for the room's PlayerTtl.</summary>
-    public static void DropConnection()
+    /// <summary>The connection to the server is lost; the player's slot stays for the room's PlayerTtl.
+    /// False when there is no connection to lose.</summary>
+    public static bool DropConnection()
     {
-        if (PhotonNetwork.offlineMode || !PhotonNetwork.connected) return;
+        if (PhotonNetwork.offlineMode || !PhotonNetwork.connected) return false;
         PhotonNetwork.ResetState(true);
         PhotonNetwork.Raise("OnConnectionFail", DisconnectCause.DisconnectByServerTimeout);
         PhotonNetwork.Raise("OnDisconnectedFromPhoton");
+        return true;
     }
 
     /// <summary>Forgets every room and queued answer: a fresh cloud for a test.</summary>
