@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using TMPro;
@@ -582,10 +583,9 @@ public class GameManager : Photon.PunBehaviour
     public void UnregisterPlayer(string id) 
     {
         //remove player from online, while we are in waiting state
-        if(gameState == GameState.Waiting || gameState == GameState.Starting) 
+        // A player who left while still joining was never registered.
+        if((gameState == GameState.Waiting || gameState == GameState.Starting) && players.ContainsKey(id)) 
         {
-            // players[id] throws if the id was never registered, for example a player who left
-            // while still joining.
             rankedPlayerList.Remove(players[id]);
         }
         players.Remove(id);
@@ -669,13 +669,13 @@ public class GameManager : Photon.PunBehaviour
                 break;
             }
             string currScore = PlayerPrefs.GetString("SpeedGrow" + i);
-            string[] splitArray = currScore.Split(new char[]{','});
+            string[] splitArray = Regex.Split(currScore, ",(?=[^,]*$)");
             if(splitArray.Length < 2) 
             {
                 break;
             }
-            // Each entry is stored as "name,value". A name with a comma in it would shift the
-            // split, and int.Parse throws on a value that isn't a number.
+            // Each entry is stored as "name,value" and split at the last comma, as a name may hold
+            // commas. int.Parse throws on a value that isn't a number.
             int prevPts = int.Parse(splitArray[1]);
 
             //skip if we have same score
@@ -738,7 +738,7 @@ public class GameManager : Photon.PunBehaviour
                 break;
             }
             string currScore = PlayerPrefs.GetString("TimeTrial" + i);
-            string[] splitArray = currScore.Split(new char[]{','});
+            string[] splitArray = Regex.Split(currScore, ",(?=[^,]*$)");
             if(splitArray.Length < 2) 
             {
                 break;
@@ -792,18 +792,21 @@ public class GameManager : Photon.PunBehaviour
 
     public void UpdateTextScoresSpeedGrow() 
     {
-        string speedGrowText = "Score: " + Mathf.FloorToInt(localController.totalPoints);
+        string speedGrowText = "Score: " + (localController != null ? Mathf.FloorToInt(localController.totalPoints) : 0);
         if(PlayerPrefs.HasKey("SpeedGrow0") == true) 
         {
             string currScore = PlayerPrefs.GetString("SpeedGrow0");
-            string[] splitArray = currScore.Split(new char[]{','});
+            string[] splitArray = Regex.Split(currScore, ",(?=[^,]*$)");
             if(splitArray.Length == 2) 
             {
                 speedGrowText = speedGrowText + "\n<size=24><color=green>Best: " + splitArray[1] + "</color></size>";
             }
         }
         pointsText.text = speedGrowText;
-        localController.headPiece.SetActive(false);
+        if(localController != null) 
+        {
+            localController.headPiece.SetActive(false);
+        }
         for(int i = 0; i < playersText.Count; i++) 
         {
             playersText[i].text = string.Empty;
@@ -816,7 +819,7 @@ public class GameManager : Photon.PunBehaviour
         if(PlayerPrefs.HasKey("TimeTrial0") == true) 
         {
             string currScore = PlayerPrefs.GetString("TimeTrial0");
-            string[] splitArray = currScore.Split(new char[]{','});
+            string[] splitArray = Regex.Split(currScore, ",(?=[^,]*$)");
             if(splitArray.Length == 2) 
             {
                 timeTrialText = timeTrialText + "\n<size=24><color=green>Best: " + splitArray[1] + "</color></size>";
@@ -1159,8 +1162,8 @@ public class GameManager : Photon.PunBehaviour
                     }
                     toggleColor = !toggleColor;
                 }
-                prevSimpleTimeLeft = simpleTimeLeft;
             }
+            prevSimpleTimeLeft = simpleTimeLeft;
         }
     }
 

@@ -32,7 +32,7 @@ public class HoleBoxTrigger : MonoBehaviour {
             // Lower drag and no angular drag let food fall freely after its layer changes.
             rigidbody.drag = 1f;
             rigidbody.angularDrag = 0f;
-            FoodManager.TransitionToStandingFoodLayer(other.gameObject.layer);
+            other.gameObject.layer = FoodManager.TransitionToStandingFoodLayer(other.gameObject.layer);
 
             FoodManager.CalculateFoodPoints(playerController, other);
         }

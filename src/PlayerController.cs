@@ -175,7 +175,7 @@ public class PlayerController : MonoBehaviour {
             BotFixedUpdate();
         }
 
-        float angle = Mathf.Atan2(movementVelocity.y, movementVelocity.x);
+        float angle = Mathf.Atan2(movementVelocity.z, movementVelocity.x);
         projectorTargetAngle = (-(angle * Mathf.Rad2Deg) + projectorAngleOffset);
         
         // Bots snap straight to their target position, with no smoothing.
@@ -298,7 +298,7 @@ public class PlayerController : MonoBehaviour {
             // Start small and grow bigger
             
             if (targetPlayerLevel <= startMovementLevel) {
-                moveSpeed = startMovementLevel;
+                moveSpeed = startMovementMultiplier;
             } else {
                 moveSpeed = movementMultiplier;
             }
@@ -817,6 +817,7 @@ public class PlayerController : MonoBehaviour {
         if (food.transform.position.y > minDestroyDepth) {
             // Position didn't change
             if (destroyCheckCount++ >= destroyCheckMaxCount) {
+                destroyCheckCount = 0;
                 foodEatenList.Dequeue();
                 foodEatenMap.Remove(food.GetInstanceID());
 
@@ -853,7 +854,8 @@ public class PlayerController : MonoBehaviour {
             return;
         }
 
-        if (!PhotonNetwork.connected || !PhotonNetwork.inRoom) {
+        // Armed once, so the deadline can pass. A finished game leaves its room on purpose.
+        if (disconnectedTime == 0 && (!PhotonNetwork.connected || !PhotonNetwork.inRoom) && GameManager.Instance.gameState != GameManager.GameState.Finished) {
             disconnectedTime = Time.time + maxDisconnectedTime;
         }
 
@@ -884,7 +886,7 @@ public class PlayerController : MonoBehaviour {
             if (IsBot()) {
                 BotUpdate();
             } else {
-                if (movementVelocity.z != 0 && movementVelocity.x != 0) {
+                if (movementVelocity.z != 0 || movementVelocity.x != 0) {
                     float angle = Mathf.Atan2(movementVelocity.z, movementVelocity.x);
                     projectorTargetAngle = (-(angle * Mathf.Rad2Deg) + projectorAngleOffset);
                 }
@@ -929,6 +931,7 @@ public class PlayerController : MonoBehaviour {
 
         // Photon server time is used so that every client sees the same revive moment.
         reviveTime = PhotonNetwork.time + maxReviveTime;
+        Destroy(holeProjector.material); // The copy made at Start or by the last kill or revive
         holeProjector.material = new Material(matDead); // Copy so we don't mess with the other player projectors
         holeProjector.material.color = playerColor;
         depthMaskSphere1.SetActive(false);
@@ -942,6 +945,7 @@ public class PlayerController : MonoBehaviour {
 
         isAlive = true;
         reviveTime = 0;
+        Destroy(holeProjector.material);
         holeProjector.material = new Material(matAlive); // Copy so we don't mess with the other player projectors
         holeProjector.material.color = playerColor;
         depthMaskSphere1.SetActive(true);

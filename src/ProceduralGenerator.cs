@@ -218,8 +218,10 @@ public class ProceduralGenerator : MonoBehaviour
         Debug.Log("Generating Map with Seed: " + seedString);
 
         // Every client must turn the same seed string into the same number, and the passes below
-        // must draw from Random in the same order, or players get different maps.
-        int seedNumber = seedString.GetHashCode();
+        // must draw from Random in the same order, or players get different maps. string.GetHashCode
+        // may differ between runtimes, so the number is worked out here.
+        int seedNumber = 0;
+        foreach (char c in seedString) seedNumber = seedNumber * 31 + c;
         Random.InitState(seedNumber);
 
 		// Order matters. The border must be Empty before streets are walked, and streets and
@@ -720,7 +722,7 @@ public class ProceduralGenerator : MonoBehaviour
 			return null;
 		}
 
-		int index = Random.Range(0, blockMatchingNames.Count - 1);
+		int index = Random.Range(0, blockMatchingNames.Count);
 		prefabName = blockMatchingNames[index];
 		block.prefabName = prefabName;
 		// The footprint shrinks to the chosen prefab, which can be smaller than the open area; the

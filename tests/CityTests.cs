@@ -78,10 +78,12 @@ public class CityTests
     public void MatchWaitsStartsPlaysAndFinishesWithTheLastTenSecondsCountedDown()
     {
         Dictionary<GameManager.GameState, float> began = null;
+        int intervals = 0;
         Play.City("bots", gm =>
         {
             began = Record(gm);
             gm.maxGameTime = 14;
+            gm.eventGameInterval.AddListener(() => intervals++);
         });
         var shown = new List<string>();
         Assert.True(Play.Until(() =>
@@ -94,6 +96,7 @@ public class CityTests
         Assert.Equal(3f, began[GameManager.GameState.Playing] - began[GameManager.GameState.Starting], 1);
         Assert.Equal(14f, began[GameManager.GameState.Finished] - began[GameManager.GameState.Playing], 1);
         Assert.Equal(new[] { "11", "10", "9", "8", "7", "6", "5", "4", "3", "2", "1" }, shown.Take(11));
+        Assert.InRange(intervals, 14, 16);
         Play.Frames(1);
         Assert.Equal("GAME OVER", Play.Text("Game Over"));
         Assert.False(PhotonNetwork.inRoom);
@@ -153,6 +156,16 @@ public class CityTests
     [Fact]
     public void SpeedGrowShowsScoreAndBestAndSavesTheHighScores()
     {
+        // The score and the match run before the local player has spawned.
+        Play.Launcher();
+        Program.Command("speedgrow");
+        Assert.True(Play.Until(() => Engine.activeScene == Game.CityScene, 600));
+        Play.Frames(2);
+        Assert.Null(PlayerManager.LocalPlayerInstance);
+        Assert.Equal("Score: 0", Play.Text("Points"));
+        Assert.Equal(GameManager.GameState.Waiting, GameManager.Instance.gameState);
+        Assert.NotEqual(0, GameManager.Instance.countdownEndTime);
+
         PlayerController pc = Play.Playing("speedgrow", gm => gm.maxGameTime = 2);
         pc.AddPoints(12);
         Play.Frames(1);
@@ -173,10 +186,11 @@ public class CityTests
     public void TimeTrialCountsTheEatenPercentageAndEndsWhenAllFoodIsEaten()
     {
         PlayerController pc = Play.Playing("timetrial");
-        FoodShaderManager food = Play.NearestFood(pc, true);
-        Assert.True(Play.Steer(pc, () => food.transform.position, () => GameManager.Instance.foodEaten > 0));
-        Play.Frames(1);
         GameManager gm = GameManager.Instance;
+        int eaten = gm.foodEaten; // what fell in where the hole spawned
+        FoodShaderManager food = Play.NearestFood(pc, true);
+        Assert.True(Play.Steer(pc, () => food.transform.position, () => gm.foodEaten > eaten));
+        Play.Frames(1);
         Assert.Equal(Mathf.CeilToInt(100f * gm.foodEaten / gm.totalFoodCount), gm.foodEatenPercent);
         Assert.StartsWith("Eaten: " + gm.foodEatenPercent + "%", Play.Text("Points"));
 
@@ -194,25 +208,25 @@ public class CityTests
     {
         Play.Launcher(() =>
         {
-            string[] old = { "Zed,50", "Amy,50", "Player,12", "Bob,90", "Cat,5", "Dan,7", "Eve,8", "Fay,9" };
+            string[] old = { "Zed, Jr,50", "Amy,50", "Player,12", "Bob,90", "Cat,5", "Dan,7", "Eve,8", "Fay,9" };
             for (int i = 0; i < old.Length; i++) PlayerPrefs.SetString("SpeedGrow" + i, old[i]);
         });
         PlayerController pc = Play.Playing("speedgrow", gm => gm.maxGameTime = 1, again: true);
         pc.AddPoints(12);
         Assert.True(Play.Until(() => GameManager.Instance.isFinished, 200));
         string[] table = Enumerable.Range(0, 9).Select(i => PlayerPrefs.GetString("SpeedGrow" + i)).ToArray();
-        Assert.Equal(new[] { "Bob,90", "Amy,50", "Zed,50", "Player,12", "Fay,9", "Eve,8", "Dan,7", "Cat,5", "" }, table);
+        Assert.Equal(new[] { "Bob,90", "Amy,50", "Zed, Jr,50", "Player,12", "Fay,9", "Eve,8", "Dan,7", "Cat,5", "" }, table);
 
         Play.Launcher(() =>
         {
-            PlayerPrefs.SetString("TimeTrial0", "Amy,40");
+            PlayerPrefs.SetString("TimeTrial0", "Amy, Jr,40");
             PlayerPrefs.SetString("TimeTrial1", "Bob,900");
         });
         pc = Play.Playing("timetrial", again: true);
         GameManager.Instance.foodEaten = GameManager.Instance.totalFoodCount;
         Assert.True(Play.Until(() => GameManager.Instance.isFinished, 10));
         Assert.Equal("Player," + GameManager.Instance.elapsedSeconds, PlayerPrefs.GetString("TimeTrial0"));
-        Assert.Equal("Amy,40", PlayerPrefs.GetString("TimeTrial1"));
+        Assert.Equal("Amy, Jr,40", PlayerPrefs.GetString("TimeTrial1"));
         Assert.Equal("Bob,900", PlayerPrefs.GetString("TimeTrial2"));
     }
 
@@ -282,6 +296,16 @@ public class CityTests
         Assert.True(Play.Until(() => Engine.activeScene == Game.MasterScene, 10));
         Play.Frames(1);
         Assert.Contains("Connection to server was lost.", Play.Text("Feedback"));
+
+        // Lost as the time runs out, it isn't rejoined: after 15 s the game returns to the menu.
+        Play.Playing("online", gm => gm.maxGameTime = 2);
+        Assert.True(Play.Until(() => GameManager.Instance.countdownEndTime - PhotonNetwork.ServerTimestamp <= 17, 200));
+        PhotonCloud.DropConnection();
+        Play.Seconds(14);
+        Assert.Equal(Game.CityScene, Engine.activeScene);
+        Assert.True(Play.Until(() => Engine.activeScene == Game.MasterScene, 120));
+        Play.Frames(1);
+        Assert.Contains("Lost Connection", Play.Text("Feedback"));
     }
 
     [Fact]

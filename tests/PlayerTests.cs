@@ -113,6 +113,7 @@ public class PlayerTests
         PlayerController pc = Play.Playing("bots");
         pc.AddPoints(30);
         Play.Seconds(1.2f);
+        int points = (int)pc.totalPoints;
         PlayerController bot = PlayerManager.LocalPlayerInstance.bots[0];
         float botPoints = bot.totalPoints;
         int killed = 0;
@@ -131,7 +132,7 @@ public class PlayerTests
         Play.Seconds(1);
         var spilled = Object.FindObjectsOfType<FoodShaderManager>().Where(f => !before.Contains(f)).Select(f => (int)System.Math.Round(Volume(f.boxCollider))).ToList();
         Assert.Equal(FoodManager.foodItems.Keys[0], spilled.Min());
-        Assert.InRange(spilled.Sum(), 30, 30 + spilled.Max());
+        Assert.InRange(spilled.Sum(), points, points + spilled.Max());
 
         Play.Seconds(3.2f);
         Assert.True(pc.isAlive);
@@ -214,6 +215,7 @@ public class PlayerTests
         pc.eventEatFoodSmall.AddListener(() => small++);
         pc.eventEatVomitBig.AddListener(() => big++);
         pc.totalPoints = 0;
+        int eaten = GameManager.Instance.foodEaten;
         piece.transform.localScale = new Vector3(1, 2, 1);
         FoodManager.CalculateFoodPoints(pc, box);
         FoodManager.CalculateFoodPoints(pc, box);
@@ -221,7 +223,7 @@ public class PlayerTests
         Assert.Equal(4f, pc.totalPoints, 3);
         Assert.Equal(2, small);
         Assert.Single(pc.foodEatenList);
-        Assert.Equal(1, GameManager.Instance.foodEaten);
+        Assert.Equal(eaten + 1, GameManager.Instance.foodEaten);
 
         piece.layer = vomit;
         piece.transform.localScale = new Vector3(3, 1, 1);

@@ -263,8 +263,9 @@ namespace UnityEngine
                 if (go.transform.parentTransform != null) go.transform.parentTransform.children.Remove(go.transform);
                 return;
             }
-            Component component = (Component)obj;
-            if (component is Transform) DestroyNow(component.gameObject);
+            Component component = obj as Component;
+            if (component == null) obj.destroyed = true; // an asset, such as a material
+            else if (component is Transform) DestroyNow(component.gameObject);
             else
             {
                 DestroyComponent(component);
