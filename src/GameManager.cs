@@ -768,8 +768,8 @@ public class GameManager : Photon.PunBehaviour
             if (i < highScores.Count)
             {
                 string curPlayerName = highScores[i].playerName;
-                int curPlayerExecTime = highScores[i].seconds;
-                bool same = curPlayerName.Equals(name) && curPlayerExecTime == elapsedSeconds;
+                int curPlayerSeconds = highScores[i].seconds;
+                bool same = curPlayerName.Equals(name) && curPlayerSeconds == elapsedSeconds;
                 img.sprite = same == true ? myRankBG : otherRankBG;
                 ts[0].text = (i + 1) + numerics[i];
                 ts[1].text = curPlayerName;

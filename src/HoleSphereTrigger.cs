@@ -96,15 +96,15 @@ public class HoleSphereTrigger : MonoBehaviour
             return;
         }
 
-        BoxCollider thisBoxCollider = other.GetComponent<BoxCollider>();
-        if (thisBoxCollider == null)
+        BoxCollider otherBoxCollider = other.GetComponent<BoxCollider>();
+        if (otherBoxCollider == null)
         {
             return;
         }
 
         // Food switched to the falling layer here is caught by the falling check below in the same
         // call, so it starts being pulled in the same frame.
-        if (FoodManager.IsStandingFoodLayer(thisBoxCollider.gameObject.layer))
+        if (FoodManager.IsStandingFoodLayer(otherBoxCollider.gameObject.layer))
         {
             // Remove targetFood on eat
             if (other == playerController.targetFood)
@@ -113,17 +113,17 @@ public class HoleSphereTrigger : MonoBehaviour
             }
             playerController.isEating = true;
             // In case we're standing on food we should drop onto when it fits
-            if (FoodManager.CheckFitsInHole(playerController, thisBoxCollider))
+            if (FoodManager.CheckFitsInHole(playerController, otherBoxCollider))
             {
                 other.gameObject.layer = FoodManager.TransitionToFallingFoodLayer(other.gameObject.layer);
             }
         }
 
         // Already falling, and should fall in.
-        if (FoodManager.IsFallingFoodLayer(thisBoxCollider.gameObject.layer))
+        if (FoodManager.IsFallingFoodLayer(otherBoxCollider.gameObject.layer))
         {
             playerController.isEating = true;
-            if (FoodManager.CheckFitsInHole(playerController, thisBoxCollider))
+            if (FoodManager.CheckFitsInHole(playerController, otherBoxCollider))
             {
                 // Remove targetFood on eat
                 if (other == playerController.targetFood)

@@ -837,10 +837,10 @@ public class PlayerController : MonoBehaviour {
     public void NetworkSetAlive(bool nextIsAlive) {
         // Only an actual change runs kill or revive, so a repeated network value does not fire the
         // events again.
-        bool fasIsAlive = isAlive;
+        bool wasAlive = isAlive;
         isAlive = nextIsAlive;
 
-        if (fasIsAlive != isAlive) {
+        if (wasAlive != isAlive) {
             if (isAlive) {
                 RevivePlayer();
             } else {

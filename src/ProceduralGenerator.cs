@@ -810,17 +810,17 @@ public class ProceduralGenerator : MonoBehaviour
 					GridCell cellRight = GetCell(x + 1, y);
 					GridCell cellDown = GetCell(x, y + 1);
 
-					int oneWay = 1;
-					int twoWay = 2;
-					int threeWay = 4;
-					int fourWay = 8;
+					int upBit = 1;
+					int leftBit = 2;
+					int rightBit = 4;
+					int downBit = 8;
 					
 					// Bits are up=1, left=2, right=4, down=8. Only Street and Corner neighbours
 					// set a bit, so the Empty border never counts.
-					int upMask = cellUp != null && (cellUp.cellType.Equals(CellType.Street) || cellUp.cellType.Equals(CellType.Corner)) ? oneWay : 0;
-					int leftMask = cellLeft != null && (cellLeft.cellType.Equals(CellType.Street) || cellLeft.cellType.Equals(CellType.Corner)) ? twoWay : 0;
-					int rightMask = cellRight != null && (cellRight.cellType.Equals(CellType.Street) || cellRight.cellType.Equals(CellType.Corner)) ? threeWay : 0;
-					int downMask = cellDown != null && (cellDown.cellType.Equals(CellType.Street) || cellDown.cellType.Equals(CellType.Corner)) ? fourWay : 0;
+					int upMask = cellUp != null && (cellUp.cellType.Equals(CellType.Street) || cellUp.cellType.Equals(CellType.Corner)) ? upBit : 0;
+					int leftMask = cellLeft != null && (cellLeft.cellType.Equals(CellType.Street) || cellLeft.cellType.Equals(CellType.Corner)) ? leftBit : 0;
+					int rightMask = cellRight != null && (cellRight.cellType.Equals(CellType.Street) || cellRight.cellType.Equals(CellType.Corner)) ? rightBit : 0;
+					int downMask = cellDown != null && (cellDown.cellType.Equals(CellType.Street) || cellDown.cellType.Equals(CellType.Corner)) ? downBit : 0;
 					
 					int mask = upMask | leftMask | rightMask | downMask;
 					
@@ -845,13 +845,13 @@ public class ProceduralGenerator : MonoBehaviour
 					{
 					case 1:
 						cell.streetType = StreetType.Corner1Way;
-						if (mask == threeWay){
+						if (mask == rightBit){
 							cell.rotation = 180;	
-						} else if (mask == fourWay){
+						} else if (mask == downBit){
 							cell.rotation = 270;
-						} else if (mask == twoWay){
+						} else if (mask == leftBit){
 							cell.rotation = 0;
-						} else if (mask == oneWay){
+						} else if (mask == upBit){
 							cell.rotation = 90;
 						} else {
 							cell.cellType = CellType.Street;
@@ -862,13 +862,13 @@ public class ProceduralGenerator : MonoBehaviour
 						break;
 					case 2:
 						cell.streetType = StreetType.Corner2Way;								
-						if (mask == (twoWay | fourWay)){
+						if (mask == (leftBit | downBit)){
 							cell.rotation = 180;
-						} else if (mask == (oneWay | twoWay)){
+						} else if (mask == (upBit | leftBit)){
 							cell.rotation = 270;
-						} else if (mask == (oneWay | threeWay)){
+						} else if (mask == (upBit | rightBit)){
 							cell.rotation = 0;
-						} else if (mask == (fourWay | threeWay)){
+						} else if (mask == (downBit | rightBit)){
 							cell.rotation = 90;
 						} else {
 							// Up+down (9) or left+right (6) is a straight run, so the cell is laid
@@ -881,13 +881,13 @@ public class ProceduralGenerator : MonoBehaviour
 						break;
 					case 3:
 						cell.streetType = StreetType.Corner3Way;
-						if (mask == (oneWay | twoWay | threeWay)){
+						if (mask == (upBit | leftBit | rightBit)){
 							cell.rotation = 180;
-						} else if (mask == (oneWay | fourWay | threeWay)){
+						} else if (mask == (upBit | downBit | rightBit)){
 							cell.rotation = 270;
-						} else if (mask == (fourWay | twoWay | threeWay)){
+						} else if (mask == (downBit | leftBit | rightBit)){
 							cell.rotation = 0;
-						} else if (mask == (fourWay | oneWay | twoWay)) {
+						} else if (mask == (downBit | upBit | leftBit)) {
 							cell.rotation = 90;
 						} else {
 							cell.cellType = CellType.Street;
