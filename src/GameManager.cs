@@ -203,8 +203,7 @@ public class GameManager : Photon.PunBehaviour
             // slot instead of swapping every refresh.
             if(left.totalPoints == right.totalPoints) 
             {
-                int c = left.nickname.CompareTo(right.nickname);
-                return c;
+                return left.nickname.CompareTo(right.nickname);
             }
 			// Descending by points: the higher score sorts first, so index 0 is the leader.
 			return left.totalPoints > right.totalPoints ? -1 : 1;
@@ -217,8 +216,7 @@ public class GameManager : Photon.PunBehaviour
         {
             if(left.points == right.points) 
             {
-                int c = left.playerName.CompareTo(right.playerName);
-                return c;
+                return left.playerName.CompareTo(right.playerName);
             }
 			// Descending by points, ties by name.
 			return left.points > right.points ? -1 : 1;
@@ -231,8 +229,7 @@ public class GameManager : Photon.PunBehaviour
         {
             if(left.seconds == right.seconds) 
             {
-                int c = left.playerName.CompareTo(right.playerName);
-                return c;
+                return left.playerName.CompareTo(right.playerName);
             }
 			// Ascending by seconds, so the fastest clear ranks first; ties go by name.
 			return left.seconds < right.seconds ? -1 : 1;
@@ -263,7 +260,7 @@ public class GameManager : Photon.PunBehaviour
     public Dictionary<string, PlayerRank> players = new Dictionary<string, PlayerRank>();
     public List<PlayerRank> rankedPlayerList = new List<PlayerRank>();
 
-    public List<UnityEngine.UI.Image> playerIcons = new List<UnityEngine.UI.Image>();
+    public List<Image> playerIcons = new List<Image>();
     public List<RectTransform> playerArrows = new List<RectTransform>();
     public float playerArrowPosSpeed = 10f;
     public float playerArrowAngSpeed = 10f;
@@ -393,7 +390,7 @@ public class GameManager : Photon.PunBehaviour
         // The server timestamp is in milliseconds and can wrap around. Offline it reads 0, so
         // local play time in ms is used instead; every countdownEndTime compare uses this same
         // clock.
-        currentServerTimestamp = (int)PhotonNetwork.ServerTimestamp;
+        currentServerTimestamp = PhotonNetwork.ServerTimestamp;
         if(currentServerTimestamp == 0) 
             currentServerTimestamp = (int)(Time.time * 1000f);
 
@@ -606,9 +603,8 @@ public class GameManager : Photon.PunBehaviour
                 // length.
                 if(i >= playerArrows.Count - playersConnecting.Count) 
                 {
-                    string hex = "white";
                     int index = i - (playerArrows.Count - playersConnecting.Count);
-                    playersText[i].text = "<color=" + hex + ">" + "<indent=15%>" + playersConnecting[index].NickName + "</indent><indent=65%>JOINING</indent></color>";
+                    playersText[i].text = "<color=white><indent=15%>" + playersConnecting[index].NickName + "</indent><indent=65%>JOINING</indent></color>";
                     playersText[i].color = Color.white;
                     UpdateEndGameRank(i, string.Empty, 0, false, false);
                 }
@@ -913,9 +909,8 @@ public class GameManager : Photon.PunBehaviour
             {
                 if(i >= playerArrows.Count - playersConnecting.Count) 
                 {
-                    string hex = "white";
                     int index = i - (playerArrows.Count - playersConnecting.Count);
-                    playersText[i].text = "<color=" + hex + ">" + "<indent=15%>" + playersConnecting[index].NickName + "</indent><indent=65%>JOINING</indent></color>";
+                    playersText[i].text = "<color=white><indent=15%>" + playersConnecting[index].NickName + "</indent><indent=65%>JOINING</indent></color>";
                     UpdateEndGameRank(i, string.Empty, 0, false, false);
                 }
                 else 
@@ -1091,7 +1086,7 @@ public class GameManager : Photon.PunBehaviour
             elapsedSeconds = Mathf.FloorToInt(elapsedSeconds / 1000f);
             // totalFoodCount of 0 makes this NaN or infinity, which CeilToInt cannot turn into a
             // real percentage.
-            float pctEaten = (float)foodEaten / (float)totalFoodCount;
+            float pctEaten = (float)foodEaten / totalFoodCount;
             foodEatenPercent = Mathf.CeilToInt(pctEaten * 100f);
             
             gameTimeText.text = "Time: " + elapsedSeconds;
@@ -1239,7 +1234,7 @@ public class GameManager : Photon.PunBehaviour
             }
             if(roomProps.ContainsKey("countdownEndTime")) 
             {
-                countdownEndTime = (System.Int32)roomProps["countdownEndTime"];
+                countdownEndTime = (int)roomProps["countdownEndTime"];
             }
         }
     }
@@ -1302,17 +1297,13 @@ public class GameManager : Photon.PunBehaviour
         }
         if(props.ContainsKey("countdownEndTime")) 
         {
-            countdownEndTime = (System.Int32)props["countdownEndTime"];
+            countdownEndTime = (int)props["countdownEndTime"];
         }
     }
 
     public override void OnPhotonPlayerPropertiesChanged(object[] playerAndUpdatedProps) 
     {
         base.OnPhotonPlayerPropertiesChanged(playerAndUpdatedProps);
-
-        PhotonPlayer player = playerAndUpdatedProps[0] as PhotonPlayer;
-        Hashtable props = playerAndUpdatedProps[1] as Hashtable;
-        
     }
 
     public override void OnPhotonCustomRoomPropertiesChanged(Hashtable props) 

@@ -55,7 +55,7 @@ public class PlayerController : MonoBehaviour {
     public float suctionDownSpeed = 12000;
     public float suctionParallelSpeed = 1000;
     public float minimumDistance = 16;
-    private Vector3 suctionDir = new Vector2();
+    private Vector3 suctionDir = new Vector3();
 
     public float basePlayerLevel = 2;
     public float playerLevel = 2.0f;
@@ -336,8 +336,6 @@ public class PlayerController : MonoBehaviour {
 
         FoodManager.CalculateFoodVomitItemRange(this);
 
-        GameObject textManagerObject = GameObject.Find("TextDamageManager");
-
         if (GameManager.Instance != null) {
             textManager = GameManager.Instance.ultimateTextManager;
         }
@@ -437,10 +435,6 @@ public class PlayerController : MonoBehaviour {
     }
 
     public void FireLoseFoodID(int foodID) { // Lose food
-        IList<int> keys = FoodManager.foodItems.Keys;
-        int i = keys[foodID];
-        i = (int)((float)i);
-
         GameObject food = FoodManager.foodItems.Values[foodID];
         GameObject foodObj = Instantiate(food, transform.position, Quaternion.identity);
         foodObj.SetActive(true);
@@ -448,7 +442,7 @@ public class PlayerController : MonoBehaviour {
         Rigidbody rb = foodObj.GetComponent<Rigidbody>();
         // With vomitSpeed 100, level 20 gives 100*log1.7(20) ≈ 564. That is still below
         // minVomitSpeed 1000, so the floor applies until the level passes about 1.7^10 ≈ 201.
-        float speed = vomitSpeed * Mathf.Log(targetPlayerLevel, 1.7f); ;
+        float speed = vomitSpeed * Mathf.Log(targetPlayerLevel, 1.7f);
 
         speed = Mathf.Max(minVomitSpeed, speed);
 
@@ -496,7 +490,7 @@ public class PlayerController : MonoBehaviour {
         Rigidbody rb = foodObj.GetComponent<Rigidbody>();
         // Same curve in base 2. Level 2 gives 100, and the default 1000 floor is only exceeded
         // above level 1024.
-        float speed = vomitSpeed * Mathf.Log(targetPlayerLevel, 2); ;
+        float speed = vomitSpeed * Mathf.Log(targetPlayerLevel, 2);
 
         speed = Mathf.Max(minVomitSpeed, speed);
 
@@ -575,7 +569,6 @@ public class PlayerController : MonoBehaviour {
         }
 
         if (textManager == null) {
-            GameObject textManagerObject = GameObject.Find("TextDamageManager");
             textManager = GameManager.Instance.ultimateTextManager;
         }
 
@@ -675,8 +668,6 @@ public class PlayerController : MonoBehaviour {
     }
 
     public void HoleMovement() {
-        float magnitude = inputDirection.magnitude;
-
         movementVelocity.Set(inputDirection.x, 0, inputDirection.y);
 
         if (GameManager.Instance != null && GameManager.Instance.gameState != GameManager.GameState.Playing) {
@@ -707,8 +698,8 @@ public class PlayerController : MonoBehaviour {
             torqueSpeed = 0;
         } else {
             movementVelocity.Set(inputDirection.x, 0, inputDirection.y);
-            moveSpeed = ballMovementMultiplier * (magnitude); // Higher the less it flips
-            torqueSpeed = torqueMultiplier * (magnitude);
+            moveSpeed = ballMovementMultiplier * magnitude; // Higher the less it flips
+            torqueSpeed = torqueMultiplier * magnitude;
         }
 
         if (GameManager.Instance != null && GameManager.Instance.gameState != GameManager.GameState.Playing) {
@@ -746,7 +737,7 @@ public class PlayerController : MonoBehaviour {
 
         float radBall = 2.0f;
         // Scale is twice the level, matching a diameter of 2*level.
-        playerBallSphere.transform.localScale = new Vector3(targetPlayerLevel * (radBall), targetPlayerLevel * (radBall), targetPlayerLevel * (radBall));
+        playerBallSphere.transform.localScale = new Vector3(targetPlayerLevel * radBall, targetPlayerLevel * radBall, targetPlayerLevel * radBall);
     }
 
     public void MorphToHole() {
@@ -879,8 +870,6 @@ public class PlayerController : MonoBehaviour {
     void Update() {
         CheckDisconnect();
 
-        Rigidbody playerControllerRigidBody = GetComponent<Rigidbody>();
-
         // Update before the projector
         if (IsMine()) {
             if (IsBot()) {
@@ -917,9 +906,8 @@ public class PlayerController : MonoBehaviour {
     /// </summary>
     public double RevivePlayerTimeLeftPercent() {
         double lt = reviveTime - PhotonNetwork.time;
-        double ret = lt / maxReviveTime;
 
-        return ret;
+        return lt / maxReviveTime;
     }
 
     public void KillPlayer() {
@@ -966,7 +954,7 @@ public class PlayerController : MonoBehaviour {
     }
 
     public void vacuumIntoHole(Rigidbody body) {
-        suctionDir = transform.position - (Vector3)body.position;
+        suctionDir = transform.position - body.position;
 
         // minimumDistance is compared with the squared distance. With 16, the sideways pull stops
         // within 4 units, measured in 3D.

@@ -259,7 +259,7 @@ public class ProceduralGenerator : MonoBehaviour
 		}
 
 		// Example: 30 of 120 assets gives 0.25, shown as 10 + 22.5, rounded up to 33%.
-		float generatePct = ((float)this.assetsLoaded)/((float)this.assetsCreating);
+		float generatePct = (float)this.assetsLoaded / this.assetsCreating;
 
 		string[] names = assetName.Split('/');
 
@@ -607,7 +607,7 @@ public class ProceduralGenerator : MonoBehaviour
 				}
 				
 
-				CityBlock block = CreateCityBlock(x, y);
+				CreateCityBlock(x, y);
 			}
 		}
 	}
