@@ -13,8 +13,8 @@ public class MapSeedInputField : MonoBehaviour {
     public string mapSeed = "rabbit";
 
 	void Start () {
-        InputField _inputField = GetComponent<InputField>();
-        if (_inputField != null)
+        InputField inputField = GetComponent<InputField>();
+        if (inputField != null)
         {
             if (PlayerPrefs.HasKey(mapSeedPrefKey))
             {
@@ -29,7 +29,7 @@ public class MapSeedInputField : MonoBehaviour {
             mapSeed = "rabbit"; 
         }
 
-        _inputField.text = mapSeed;
+        inputField.text = mapSeed;
     }
 
     public void SetMapSeed(string value)

@@ -351,7 +351,7 @@ public class PlayerController : MonoBehaviour {
     }
 
     public void SetColor(Color c) {
-        if (playerColor.r == 1.0f && playerColor.g == 1.0f & playerColor.b == 1.0f) // is white, we're not a bot
+        if (playerColor.r == 1.0f && playerColor.g == 1.0f && playerColor.b == 1.0f) // is white, we're not a bot
             playerColor = c;
     }
 
